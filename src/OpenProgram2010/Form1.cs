@@ -31,6 +31,7 @@ namespace OpenProgram2010
 		public static string checkFile = "";
 		public static string RandomKey = "";
 		public static string Server = "";
+		public static string IntegrationURL = "";
 
 		[Flags]
 		enum tagOPEN_AS_INFO_FLAGS
@@ -304,7 +305,7 @@ namespace OpenProgram2010
             }
             else
             {
-                UploadURL = "https://i" + ServerID.ToString() + ".mediaarchive.example/integration/IVOpen_postFile.aspx?savetype=" + SaveType.ToString() + "&si=" + FileSizeSave.ToString() + "&id=" + RandomKey + "&com=" + HttpUtility.UrlEncode(Encoding.UTF8.GetBytes(VersionComment));
+                UploadURL = IntegrationURL + "IVOpen_postFile.aspx?savetype=" + SaveType.ToString() + "&si=" + FileSizeSave.ToString() + "&id=" + RandomKey + "&com=" + HttpUtility.UrlEncode(Encoding.UTF8.GetBytes(VersionComment));
             }
 			Thread o = new Thread(new ThreadStart(UploadFileThread));
 			o.Start();
@@ -318,7 +319,9 @@ namespace OpenProgram2010
             Server = "";
 			FileSize = 0;
 			int.TryParse(args[0], out ServerID);
-            string s = GetStrFromWeb("https://i" + ServerID.ToString() + ".mediaarchive.example/integration/IVOpen_getFileinfo.asp", "nr=1&key=" + HttpUtility.UrlEncode(args[1]));
+			IntegrationURL = GetRegistrySetting("Software\\OpenProgram2010", "IntegrationURL");
+			if (IntegrationURL.Length < 1) IntegrationURL = "https://i" + ServerID.ToString() + ".mediaarchive.example/integration/";
+            string s = GetStrFromWeb(IntegrationURL + "IVOpen_getFileinfo.asp", "nr=1&key=" + HttpUtility.UrlEncode(args[1]));
             if (s.Length > 2 && s.Substring(0, 2) == "OK")
             {
                 string[] v;
@@ -417,7 +420,7 @@ namespace OpenProgram2010
             }
             else
             {
-                DownloadURL = "https://i" + ServerID.ToString() + ".mediaarchive.example/integration/IVOpen_getFile.aspx?FileKey=" + RandomKey + "&id=" + args[1] + "&fs=" + FileSize.ToString();
+                DownloadURL = IntegrationURL + "IVOpen_getFile.aspx?FileKey=" + RandomKey + "&id=" + args[1] + "&fs=" + FileSize.ToString();
             }
 			Thread o = new Thread(new ThreadStart(DownloadFileThread));
 			o.Start();
