@@ -136,19 +136,28 @@ namespace OpenProgram2010
 			oWebRequest.Timeout = 600000;
 			oWebRequest.ReadWriteTimeout = 600000;
 
-			oWebResponse = (HttpWebResponse)oWebRequest.GetResponse();
-			oWebStream = oWebResponse.GetResponseStream();
-
-			int iSize;
-
-            iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
-			while (iSize > 0) 
+			try
 			{
-				if (iSize > 0) 
-					oLocalStream.Write(oBuffer, 0, iSize);
-				totalRead += iSize;
-				totDownloaded += iSize;
-                iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
+				oWebResponse = (HttpWebResponse)oWebRequest.GetResponse();
+				oWebStream = oWebResponse.GetResponseStream();
+
+				int iSize;
+
+				iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
+				while (iSize > 0) 
+				{
+					if (iSize > 0) 
+						oLocalStream.Write(oBuffer, 0, iSize);
+					totalRead += iSize;
+					totDownloaded += iSize;
+					iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
+				}
+			}
+			catch (Exception e)
+			{
+				if (oWebResponse != null) oWebResponse.Close();
+				oLocalStream.Close();
+				return false;
 			}
 
 			oWebStream.Close();
@@ -224,6 +233,10 @@ namespace OpenProgram2010
                         timer1.Enabled = true;
                     }
                 }
+                else
+                {
+                    timer2.Enabled = true;
+                }
             }
             else
             {
@@ -268,6 +281,9 @@ namespace OpenProgram2010
                     if (f.Avbryt == true)
                     {
                         if (f.NeverSave == true) Application.Exit();
+                        lastFilesize = fi.Length;
+                        lastWriteTime = fi.LastWriteTime;
+                        timer2.Enabled = true;
                         return 0;
                     }
                     SaveType = f.SaveType;
@@ -276,7 +292,10 @@ namespace OpenProgram2010
 				return 1;
 			}
 			else
+			{
+				timer2.Enabled = true;
 				return 0;
+			}
         }
 
         private void StartUpload()
@@ -566,12 +585,12 @@ namespace OpenProgram2010
                 try
                 {
                     oRequest = oWebRequest.GetRequestStream();
+                    oRequest.Write(Data, 0, Data.Length);
                 }
                 catch (Exception e)
                 {
                     return "";
                 }
-                oRequest.Write(Data, 0, Data.Length);
                 try
                 {
                     oRequest.Close();
@@ -713,21 +732,29 @@ namespace OpenProgram2010
 			long sizeFile = fileReadStream.Length;
 
 			//Write data
-			oRequest = oWebRequest.GetRequestStream();
-
-			do
+			try
 			{
-				sizeRead = fileReadStream.Read(oBuffer, 0, 80 * 1024);
+				oRequest = oWebRequest.GetRequestStream();
 
-				if (sizeRead > 0)
+				do
 				{
-					oRequest.Write(oBuffer, 0, (int)sizeRead);
-                    totUploaded += sizeRead;
-					sizeWritten += (int)sizeRead;
-					Array.Clear(oBuffer, 0, 80 * 1024);
+					sizeRead = fileReadStream.Read(oBuffer, 0, 80 * 1024);
+
+					if (sizeRead > 0)
+					{
+						oRequest.Write(oBuffer, 0, (int)sizeRead);
+						totUploaded += sizeRead;
+						sizeWritten += (int)sizeRead;
+						Array.Clear(oBuffer, 0, 80 * 1024);
+					}
 				}
+				while (sizeRead > 0);
 			}
-			while (sizeRead > 0);
+			catch (Exception e)
+			{
+				fileReadStream.Close();
+				return "-";
+			}
 
 			try
 			{

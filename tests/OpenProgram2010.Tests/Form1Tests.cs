@@ -13,7 +13,7 @@ using Xunit;
 namespace OpenProgram2010.Tests
 {
     // Form1 as Program.Main runs it, against the Lornerix server stand-in in stubs/ on a free port,
-    // with OPENWITH set to an "editor" that adds a line to the opened file.
+    // with OPENWITH set to an "editor" that saves the opened file with a line added, leaving it empty for 2 s first.
     public class Form1Tests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "lornerix-" + Guid.NewGuid().ToString("N"));
@@ -28,7 +28,7 @@ namespace OpenProgram2010.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, name), "Hej!\n");
             string editor = Path.Combine(folder, "editor.sh");
-            File.WriteAllText(editor, "#!/bin/sh\nprintf 'redigerad\\n' >> \"$1\"\n");
+            File.WriteAllText(editor, "#!/bin/sh\nc=$(cat \"$1\"); : > \"$1\"; sleep 2; printf '%s\\nredigerad\\n' \"$c\" > \"$1\"\n");
             Process.Start("chmod", "+x " + editor).WaitForExit();
             Environment.SetEnvironmentVariable("OPENWITH", editor);
 
@@ -45,7 +45,7 @@ namespace OpenProgram2010.Tests
         {
             settings.DeleteValue("IntegrationURL");
             settings.Close();
-            server.Kill();
+            if (!server.HasExited) server.Kill();
             Directory.Delete(folder, true);
             foreach (string f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(name) + "*")) File.Delete(f);
         }
@@ -97,25 +97,50 @@ namespace OpenProgram2010.Tests
             Assert.Equal("Hej!\n", File.ReadAllText(Path.Combine(folder, name + ".v1")));
             Assert.Equal("1\tNy rad\n", File.ReadAllText(Path.Combine(folder, name + ".log")));
 
-            // a second download of the same name lands beside the first; Spara aldrig ends it with nothing uploaded
-            Run(name, f => { if (f is SaveForm) Click(f, "button3"); });
+            // a second download of the same name lands beside the first; after Avbryt a later save is asked
+            // for again, and Spara aldrig ends it with nothing uploaded
+            int asked = 0;
+            Run(name, f =>
+            {
+                if (f is SaveForm && f.Visible) Click(f, ++asked == 1 ? "button2" : "button3");
+                else if (f is Form1 && asked == 1) { File.AppendAllText(Form1.checkFile, "igen\n"); asked++; }
+            });
+            Assert.Equal(3, asked);
             Assert.Equal(Path.Combine(Path.GetTempPath(), name.Replace(".txt", "_2.txt")), Form1.checkFile);
-            Assert.Equal("Hej!\nredigerad\nredigerad\n", File.ReadAllText(Form1.checkFile));
+            Assert.Equal("Hej!\nredigerad\nredigerad\nigen\n", File.ReadAllText(Form1.checkFile));
             Assert.Equal("Hej!\nredigerad\n", File.ReadAllText(Path.Combine(folder, name)));
             Assert.Equal("1\tNy rad\n", File.ReadAllText(Path.Combine(folder, name + ".log")));
         }
 
         [Fact]
-        public void UnknownKeyShowsTheErrorAndEnds()
+        public void LornerixErrorsShowTheirMessageAndEnd()
+        {
+            Assert.Equal("Ett fel uppstod i kontakten med Lornerix, var vänlig försök igen", Message("finns-inte.txt"));
+            // the download gets an error status
+            string to = Path.Combine(folder, "hämtad.txt");
+            Assert.False((bool)typeof(Form1).GetMethod("DownloadFile", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { settings.GetValue("IntegrationURL") + "IVOpen_getFile.aspx?FileKey=okänd", to }));
+            File.Open(to, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            // the server is gone when SaveForm is answered
+            Assert.Equal("Ett fel uppstod i kontakten med Lornerix när filen " + name + " skulle sparas. Filen kommer inte sparas till Lornerix!", Message(name));
+        }
+
+        // Runs the link, killing the server when SaveForm shows and answering Spara; returns the message that ends it.
+        string Message(string key)
         {
             string message = null;
-            Run("finns-inte.txt", f =>
+            Run(key, f =>
             {
+                if (f is SaveForm)
+                {
+                    server.Kill();
+                    server.WaitForExit();
+                    Click(f, "button1");
+                }
                 if (f.GetType().Name != "MessageBoxForm") return;
                 message = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                 f.Close();
             });
-            Assert.Equal("Ett fel uppstod i kontakten med Lornerix, var vänlig försök igen", message);
+            return message;
         }
 
         [Fact]
