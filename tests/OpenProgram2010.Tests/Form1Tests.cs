@@ -130,7 +130,7 @@ namespace OpenProgram2010.Tests
             string message = null;
             Run(key, f =>
             {
-                if (f is SaveForm)
+                if (f is SaveForm && f.Visible)
                 {
                     server.Kill();
                     server.WaitForExit();
