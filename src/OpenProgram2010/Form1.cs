@@ -303,8 +303,8 @@ namespace OpenProgram2010
 			LastAction = DateTime.Now;
 			string s;
 			s = FileSizeSave.ToString() +  " bytes";
-			if (FileSizeSave >= 1024 && FileSizeSave < (1024 * 1024)) s = Math.Round((double)FileSizeSave / 1024).ToString() + " kB";
-			if (FileSizeSave >= (1024 * 1024)) s = Math.Round((double)FileSizeSave / 1024 / 1024, 1).ToString() + " MB";
+			if (FileSizeSave >= 1024 && FileSizeSave < (1024 * 1024)) s = Math.Round(FileSizeSave / 1024).ToString() + " kB";
+			if (FileSizeSave >= (1024 * 1024)) s = Math.Round(FileSizeSave / 1024 / 1024, 1).ToString() + " MB";
 			label1.Text = "Sparar " + sFilename + " (" + s + ")";
 			progressBar1.Minimum = 0;
 			progressBar1.Maximum = 100;
@@ -372,8 +372,8 @@ namespace OpenProgram2010
 				}
 
 				s = FileSize.ToString() +  " bytes";
-				if (FileSize >= 1024 && FileSize < (1024 * 1024)) s = Math.Round((double)FileSize / 1024).ToString() + " kB";
-				if (FileSize >= (1024 * 1024)) s = Math.Round((double)FileSize / 1024 / 1024, 1).ToString() + " MB";
+				if (FileSize >= 1024 && FileSize < (1024 * 1024)) s = Math.Round(FileSize / 1024).ToString() + " kB";
+				if (FileSize >= (1024 * 1024)) s = Math.Round(FileSize / 1024 / 1024, 1).ToString() + " MB";
 
 				label1.Text = "Hämtar " + sFilename + " (" + s + ")";
 				progressBar1.Minimum = 0;
