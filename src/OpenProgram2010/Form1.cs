@@ -110,9 +110,6 @@ namespace OpenProgram2010
 			FileStream oLocalStream = null;
 
 			byte[] oBuffer = new byte[1024*80];
-			byte[] oBigBuffer = new byte[1024*1024];
-
-			long totalRead = 0;
 
 			if (File.Exists(toFilename)==true)
 			{
@@ -148,7 +145,6 @@ namespace OpenProgram2010
 				{
 					if (iSize > 0) 
 						oLocalStream.Write(oBuffer, 0, iSize);
-					totalRead += iSize;
 					totDownloaded += iSize;
 					iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
 				}
@@ -347,12 +343,10 @@ namespace OpenProgram2010
                 v = s.Substring(2).Split('\t');
                 if (v.Length >= 5)
                 {
-                    string temp;
-                    temp = v[0]; //ServerID
+                    //v[0] = ServerID
                     RandomKey = v[1];
                     sFilename = v[2];
-                    temp = v[3]; //Filesize
-                    FileSize = double.Parse(temp);
+                    FileSize = double.Parse(v[3]);
                     int Sname;
                     Sname = int.Parse(v[4]);
                     if (v.Length >= 6) Server = v[5];
@@ -456,13 +450,11 @@ namespace OpenProgram2010
 				return;
 			}
 
-			long fileSizeActual;
 			FileInfo f = new FileInfo(checkFile);
 			lastFilesize = f.Length;
 			lastWriteTime = f.LastWriteTime;
 
-			fileSizeActual = (long)FileSize;
-			if (lastFilesize != fileSizeActual)
+			if (lastFilesize != (long)FileSize)
 			{
 				MessageBox.Show("Lyckades inte hämta hela filen från Lornerix, var vänlig försök igen", "FEL!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				Application.Exit();
@@ -698,9 +690,7 @@ namespace OpenProgram2010
 			
 			string s;
 
-			long size;
 			long sizeRead;
-			long sizeWritten;
 			byte[] oBuffer = new byte[81920];
 
 			if (!File.Exists(Filename))
@@ -726,10 +716,7 @@ namespace OpenProgram2010
 
 			FileStream fileReadStream = new FileStream(Filename, FileMode.Open, FileAccess.Read,FileShare.None);
 			fileReadStream.Seek(0, SeekOrigin.Begin);
-			size = fileReadStream.Length;
-			oWebRequest.ContentLength = size;
-			sizeWritten = 0;
-			long sizeFile = fileReadStream.Length;
+			oWebRequest.ContentLength = fileReadStream.Length;
 
 			//Write data
 			try
@@ -744,7 +731,6 @@ namespace OpenProgram2010
 					{
 						oRequest.Write(oBuffer, 0, (int)sizeRead);
 						totUploaded += sizeRead;
-						sizeWritten += (int)sizeRead;
 						Array.Clear(oBuffer, 0, 80 * 1024);
 					}
 				}
