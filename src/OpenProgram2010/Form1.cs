@@ -140,13 +140,13 @@ namespace OpenProgram2010
 
 				int iSize;
 
-				iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
+				iSize = oWebStream.Read(oBuffer, 0, oBuffer.Length);
 				while (iSize > 0) 
 				{
 					if (iSize > 0) 
 						oLocalStream.Write(oBuffer, 0, iSize);
 					totDownloaded += iSize;
-					iSize = oWebStream.Read(oBuffer, 0, 1024 * 80);
+					iSize = oWebStream.Read(oBuffer, 0, oBuffer.Length);
 				}
 			}
 			catch (Exception e)
@@ -632,11 +632,11 @@ namespace OpenProgram2010
             int size;
 			try
 			{
-				size = oWebStream.Read(oBuffer, 0, 81920);
+				size = oWebStream.Read(oBuffer, 0, oBuffer.Length);
 				while( size > 0 ) 
 				{
 					s += Encoding.UTF8.GetString(oBuffer, 0, size);
-					size = oWebStream.Read(oBuffer, 0, 81920);
+					size = oWebStream.Read(oBuffer, 0, oBuffer.Length);
 				}
 			}
 			catch (Exception e)
@@ -725,13 +725,13 @@ namespace OpenProgram2010
 
 				do
 				{
-					sizeRead = fileReadStream.Read(oBuffer, 0, 80 * 1024);
+					sizeRead = fileReadStream.Read(oBuffer, 0, oBuffer.Length);
 
 					if (sizeRead > 0)
 					{
 						oRequest.Write(oBuffer, 0, (int)sizeRead);
 						totUploaded += sizeRead;
-						Array.Clear(oBuffer, 0, 80 * 1024);
+						Array.Clear(oBuffer, 0, oBuffer.Length);
 					}
 				}
 				while (sizeRead > 0);
